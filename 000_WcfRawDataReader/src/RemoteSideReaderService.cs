@@ -25,11 +25,14 @@ namespace WcfRawDataReaderService
         ConversionDetailsMessage[] Errors();
         [OperationContract]
         ConversionDetailsMessage[] Warnings();
-        [OperationContract]
+        /// <summary>
+        /// One-way, since the service program ends once it is closed.
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
         void Close();
     }
 
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, IncludeExceptionDetailInFaults = true)]
     public abstract class RemoteSideReaderService : IRemoteSideReader
     {
         private readonly List<ConversionDetailsMessage> errors = new List<ConversionDetailsMessage>();

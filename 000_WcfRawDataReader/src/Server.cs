@@ -13,7 +13,7 @@ namespace WcfRawDataReaderService
             host.AddServiceEndpoint(typeof(IRemoteSideReader), CreateBinding(), address);
             host.Open();
             service.Closed.WaitOne();
-            host.Abort();
+            host.Close();
         }
 
         /// <summary>
