@@ -112,7 +112,7 @@ namespace ThermoRawFileReader.Tests
             Assert.Equal(new[] { "C7F2BE70-AC00-4C3E-B4EE-C62065B2AC7E", "E48A7D69-9F7F-4B62-B1D7-92413576CF7A" }, lcms.Select(m => (string)m["MethodIdentifier"]).OrderBy(m => m));
             Assert.Equal("6549A427-75A6-4136-88B8-3FD08C6D2CCA", lcms.Single(m => m.ContainsKey("OverrideBuiltInMethod"))["OverrideBuiltInMethod"]);
             Assert.Equal("Thermo Finnigan inclusion list files (*.txt)|*.txt", writer["FileFilter"]);
-            Assert.All(container.GetExportedValues<IGenericDataReader>("Nonlinear.Rothbury.Lcms.MsDataImportCreateJobMethod"), Assert.NotNull);
+            Assert.All(container.GetExportedValues<object>("Nonlinear.Rothbury.Lcms.MsDataImportCreateJobMethod"), reader => Assert.IsAssignableFrom<ILcmsDataReader>(reader));
         }
 
         private static IDictionary<string, object> Peak(double mz, double startMinutes, double endMinutes)
@@ -127,7 +127,7 @@ namespace ThermoRawFileReader.Tests
         public void WritesTheInclusionListWithOverlappingWindowsOfOneMzMerged()
         {
             var stream = new MemoryStream();
-            var peaks = new[] { Peak(301.141, 10, 11), Peak(301.14, 2, 3), Peak(150, 1, 1.5), Peak(301.138, 3.4, 3.2) };
+            var peaks = new[] { Peak(301.14, 10, 11), Peak(301.141, 2, 3), Peak(150, 1, 1.5), Peak(301.138, 3.4, 3.2) };
 
             ThermoFinniganInclusionListExporter.Export(peaks, stream, TimeSpan.FromMinutes(0.5));
 

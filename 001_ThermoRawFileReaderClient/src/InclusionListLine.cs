@@ -19,12 +19,13 @@ namespace ThermoFinniganInclusionListExport
     {
         /// <summary>
         /// Widens each window by extraMinutes at both ends, then makes one line of the lines with
-        /// the same MzText whose windows overlap, ordered by MZ, then start.
+        /// the same MzText whose windows overlap, ordered by MZ, then start; lines of one MzText stay
+        /// together.
         /// </summary>
         public static IEnumerable<InclusionListLine> CreatedMerged(this IEnumerable<InclusionListLine> lines, double extraMinutes)
         {
             var merged = new List<InclusionListLine>();
-            foreach (var sameMz in lines.GroupBy(l => l.MzText))
+            foreach (var sameMz in lines.GroupBy(l => l.MzText).OrderBy(g => g.Min(l => l.MZ)))
             {
                 InclusionListLine current = null;
                 foreach (var line in sameMz.OrderBy(l => l.TimeMin))
@@ -42,7 +43,7 @@ namespace ThermoFinniganInclusionListExport
                     }
                 }
             }
-            return merged.OrderBy(l => l.MZ).ThenBy(l => l.TimeMin);
+            return merged;
         }
     }
 }
