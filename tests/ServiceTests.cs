@@ -184,9 +184,11 @@ namespace ThermoRawFileReader.Tests
         {
             var service = new ThermoRemoteReaderService();
             IRemoteSideReader contract = service;
-            var rawFile = new FakeRawFile(FakeRawFile.Spectrum("+ p Full ms", 100, 1, 50, 1), FakeRawFile.Spectrum("+ p Full ms", 100, 1, 0, 1));
+            var rawFile = new FakeRawFile(FakeRawFile.Spectrum("+ p Full ms", 100, 1, 50, 1), FakeRawFile.Spectrum("+ p Full ms", 100, 1),
+                                          FakeRawFile.Spectrum("+ p Full ms", 100, 1, 0, 1));
             service.OpenReader(() => new ThermoScanDataReader(rawFile, new CultureInfo("de-DE")));
 
+            Assert.True(contract.MoveNext());
             Assert.True(contract.MoveNext());
             Assert.False(contract.MoveNext());
             Assert.Single(contract.Warnings());
