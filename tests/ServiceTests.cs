@@ -120,7 +120,7 @@ namespace ThermoRawFileReader.Tests
         }
 
         [Fact]
-        public void RefusesMissingFilesFilesWithoutSpectraAndNegativeControllerCounts()
+        public void RefusesMissingFilesFilesWithoutSpectraAndMissingOrNegativeControllerCounts()
         {
             var missing = Assert.Throws<InvalidOperationException>(() => new ThermoScanDataReader(new FileInfo("missing.raw")));
             Assert.StartsWith("Could not find file", missing.Message);
@@ -133,6 +133,9 @@ namespace ThermoRawFileReader.Tests
             var error = Assert.Throws<ConversionErrorException>(() => new ThermoScanDataReader(noControllers, CultureInfo.InvariantCulture));
             Assert.Equal("no controllers", error.ErrorDetails.Text);
             Assert.True(noControllers.Closed);
+
+            var zeroControllers = new FakeRawFile(FakeRawFile.Spectrum(Ms)) { Controllers = 0 };
+            Assert.Throws<ConversionErrorException>(() => new ThermoScanDataReader(zeroControllers, CultureInfo.InvariantCulture));
         }
 
         [Theory]

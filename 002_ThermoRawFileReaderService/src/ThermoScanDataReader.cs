@@ -90,8 +90,8 @@ namespace ThermoRawFileReaderService
             try
             {
                 var numberOfControllers = rawFile.GetNumberOfControllers();
-                // Only a negative count is rejected; zero controllers passes this check.
-                if(numberOfControllers < 0)
+                // A file without controllers, or one that reports a negative count, is invalid.
+                if(numberOfControllers <= 0)
                 {
                     throw new ConversionErrorException(rawFile.NoControllersMessage);
                 }
