@@ -21,7 +21,7 @@ namespace ThermoRawFileReaderService
         double GetPrecursorMassForScanNum(int scanNumber, double fallback);
         void Close();
         /// <summary>
-        /// Error shown when the controller count is negative.
+        /// Error shown when the file reports no controllers.
         /// </summary>
         ConversionDetailsMessage NoControllersMessage { get; }
     }

@@ -69,8 +69,7 @@ namespace ThermoRawFileReaderService
             {
                 try
                 {
-                    var createFileReader = e.Current;
-                    result = createFileReader(file);
+                    result = e.Current(file);
                 }
                 catch (COMException) { }
                 catch (FileNotFoundException) { }
@@ -107,7 +106,7 @@ namespace ThermoRawFileReaderService
                 }
                 // If any plain MS scan exists only those are kept as MS scans; zoom scans are used
                 // only when no plain MS scan exists.
-                validMsScanType = (AreThereNoneZoomMsScans()) ? ThermoScanType.MS : ThermoScanType.MSZoom;
+                validMsScanType = AreThereNonZoomMsScans() ? ThermoScanType.MS : ThermoScanType.MSZoom;
             }
             catch(Exception)
             {
@@ -122,7 +121,7 @@ namespace ThermoRawFileReaderService
         /// Parses every filter line until the first plain MS scan, so a file with none costs a full
         /// pass.
         /// </summary>
-        private bool AreThereNoneZoomMsScans()
+        private bool AreThereNonZoomMsScans()
         {
             for(var scanNumber = firstSpectrum; scanNumber <= lastSpectrum; scanNumber++)
             {
@@ -175,8 +174,7 @@ namespace ThermoRawFileReaderService
                     if(scan.Skipped) { currentScanNumber++; }
                 } while(scan.Skipped);
             
-                var result = scan.Scan;
-                Current = new RemoteSideScanData(result);
+                Current = new RemoteSideScanData(scan.Scan);
             }
             finally
             {
@@ -194,10 +192,9 @@ namespace ThermoRawFileReaderService
             // peak data is read.
             if ((scanFilter.ScanType != ThermoScanType.Msms) && (scanFilter.ScanType != validMsScanType)) { return new LoadedScan { Scan = null, Skipped = true}; }
 
-            var spectrumNumber = currentSpectrum;
-            var peakList = rawFile.GetMassListFromScanNum(spectrumNumber);
+            var peakList = rawFile.GetMassListFromScanNum(currentSpectrum);
             var retentionTime = rawFile.RtFromScanNum(currentSpectrum);
-            var precursorMass = rawFile.GetPrecursorMassForScanNum(spectrumNumber, scanFilter.PrecursorMz);
+            var precursorMass = rawFile.GetPrecursorMassForScanNum(currentSpectrum, scanFilter.PrecursorMz);
             var result = CreateTrace(peakList, retentionTime, currentSpectrum, precursorMass, scanFilter);
             // A scan without a peak list is skipped too.
             return new LoadedScan { Scan = result, Skipped = (result == null) };
